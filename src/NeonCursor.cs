@@ -1,9 +1,15 @@
 using System;
 using System.Collections.Generic;
+using System.Configuration;
+using System.Diagnostics;
 using System.Drawing;
+using System.Drawing.Drawing2D;
 using System.Drawing.Imaging;
 using System.IO;
 using System.IO.Compression;
+using System.Net;
+using System.Text;
+using System.Text.RegularExpressions;
 using System.Reflection;
 using System.Security.Principal;
 using System.Security.Cryptography;
@@ -220,6 +226,7 @@ namespace NeonCursor {
                     }
                     if (!File.Exists(Path.Combine(folder, "ready"))) { if (!helper.HasExited) helper.Kill(); throw new IOException("업데이트 준비 시간이 초과되었습니다. 다시 시도해 주세요."); }
                 }
+                Enabled = true; // Mono does not close a disabled form
                 Close();
             } catch (Exception ex) { if (!lifetime.IsCancellationRequested) { Program.Error(ex); updateStatus.Text = "업데이트 실패 · 다시 시도할 수 있습니다."; } }
             finally {
@@ -279,6 +286,206 @@ namespace NeonCursor {
                 preview.EditHotspot = false; hx.Enabled = hy.Enabled = false;
                 source.Text = "이미지를 읽을 수 없습니다. 기본 이미지를 선택하거나 다시 불러오세요."; note.Text = ex.Message; preview.Invalidate();
             } finally { updating = false; }
+        }
+    }
+
+    internal static class Program {
+        [STAThread]
+        private static int Main(string[] args) {
+            string root = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
+            try {
+                switch (args.Length == 0 ? "" : args[0]) {
+                    case "--startup": new CursorService(root).ApplyAtStartup(); return 0;
+                    case "--self-test": return SelfTest.Run(root);
+                    case "--integration-test": return SelfTest.Integration(root);
+                    case "--uninstall": new CursorService(root).PrepareForUninstall(); return 0;
+                    case "--update": Update(args[1]); return 0;
+                }
+                Application.EnableVisualStyles();
+                Application.SetCompatibleTextRenderingDefault(false);
+                var service = new CursorService(root);
+                service.InitializeStartup();
+                Application.Run(new MainForm(service));
+                return 0;
+            } catch (Exception ex) { Error(ex); return 1; }
+        }
+
+        internal static void Error(Exception ex) {
+            MessageBox.Show(ex.Message, "NeonCursor", MessageBoxButtons.OK, MessageBoxIcon.Error);
+        }
+
+        // The update helper, run from the staged copy: lets the form close, replaces the program, starts it again.
+        private static void Update(string folder) {
+            var plan = Updates.Json<UpdatePlan>(File.ReadAllText(Path.Combine(folder, "plan.json")));
+            File.WriteAllText(Path.Combine(folder, "ready"), "");
+            try { // the same start time, within a second (Mono reads it with a small drift), tells a reused id apart
+                using (var parent = Process.GetProcessById(plan.ParentId))
+                    if (Math.Abs(parent.StartTime.ToFileTimeUtc() - plan.ParentStarted) < TimeSpan.TicksPerSecond) parent.WaitForExit();
+            } catch (ArgumentException) { } catch (InvalidOperationException) { }
+            if (plan.Installed) using (var msi = Process.Start("msiexec", "/i \"" + plan.Package + "\"")) msi.WaitForExit();
+            else Updates.InstallPortable(plan.TargetRoot, File.ReadAllBytes(plan.Package), plan.Release, null);
+            using (Process.Start(Path.Combine(plan.TargetRoot, "NeonCursor.exe"))) { }
+        }
+    }
+
+    internal sealed class PreviewPanel : Panel {
+        public Image Image;
+        public bool EditHotspot;
+        public int HotX, HotY;
+        public event Action<int, int> HotspotChanged;
+
+        public PreviewPanel() {
+            DoubleBuffered = true;
+            ResizeRedraw = true;
+            BackColor = Color.FromArgb(28, 34, 38);
+        }
+
+        // The image at the largest whole-number scale that fits, centred.
+        private Rectangle Picture() {
+            int scale = Math.Max(1, Math.Min(ClientSize.Width / Image.Width, ClientSize.Height / Image.Height));
+            return new Rectangle((ClientSize.Width - Image.Width * scale) / 2, (ClientSize.Height - Image.Height * scale) / 2, Image.Width * scale, Image.Height * scale);
+        }
+
+        protected override void OnPaint(PaintEventArgs e) {
+            base.OnPaint(e);
+            if (Image == null) return;
+            var picture = Picture();
+            int scale = picture.Width / Image.Width;
+            e.Graphics.InterpolationMode = InterpolationMode.NearestNeighbor;
+            e.Graphics.PixelOffsetMode = PixelOffsetMode.Half;
+            e.Graphics.DrawImage(Image, picture);
+            int x = picture.X + HotX * scale + scale / 2, y = picture.Y + HotY * scale + scale / 2;
+            using (var pen = new Pen(Color.FromArgb(255, 64, 160), 2)) {
+                e.Graphics.DrawLine(pen, x - 10, y, x + 10, y);
+                e.Graphics.DrawLine(pen, x, y - 10, x, y + 10);
+            }
+        }
+
+        protected override void OnMouseClick(MouseEventArgs e) {
+            base.OnMouseClick(e);
+            if (!EditHotspot || Image == null || HotspotChanged == null) return;
+            var picture = Picture();
+            if (picture.Contains(e.Location))
+                HotspotChanged((e.X - picture.X) * Image.Width / picture.Width, (e.Y - picture.Y) * Image.Height / picture.Height);
+        }
+    }
+
+    internal static class Updates {
+        public static BuildInfo Current(string root) { return Json<BuildInfo>(File.ReadAllText(Path.Combine(root, "build.json"))); }
+
+        public static T Json<T>(string text) { return new JavaScriptSerializer().Deserialize<T>(text); }
+
+        public static string Hash(byte[] data) {
+            using (var sha = SHA256.Create()) return BitConverter.ToString(sha.ComputeHash(data)).Replace("-", "").ToLowerInvariant();
+        }
+
+        public static bool IsNewer(BuildInfo release, BuildInfo current) {
+            return release.count > current.count && new Version(release.version) >= new Version(current.version);
+        }
+
+        // A release's version x.y.z agrees with its build count when z is the count divided by 30.
+        public static void ValidateRelease(ReleaseInfo release) {
+            bool valid = new Version(release.version).Build == release.count / 30 && Regex.IsMatch(release.commit ?? "", "^[0-9a-f]{40}$") && release.downloads != null;
+            foreach (var kind in new[] { "windows", "windowsInstaller" }) {
+                DownloadInfo asset;
+                valid = valid && release.downloads.TryGetValue(kind, out asset) && asset != null
+                    && asset.path == "downloads/NeonCursor-Windows-" + release.version + (kind == "windows" ? ".zip" : ".msi")
+                    && Regex.IsMatch(asset.sha256 ?? "", "^[0-9a-f]{64}$") && asset.bytes > 0;
+            }
+            if (!valid) throw new InvalidDataException("업데이트 정보가 올바르지 않습니다.");
+        }
+
+        public static void VerifyPackage(byte[] data, DownloadInfo asset) {
+            if (data.Length != asset.bytes || Hash(data) != asset.sha256) throw new InvalidDataException("내려받은 업데이트 파일이 손상되었습니다.");
+        }
+
+        // In the order they are written: the exe last.
+        public static List<string> PayloadNames() {
+            var names = new List<string> { "build.json" };
+            foreach (var role in Roles.All) names.Add("Assets/cursors/" + role.File);
+            names.Add("NeonCursor.exe.config");
+            names.Add("NeonCursor.exe");
+            return names;
+        }
+
+        public static Dictionary<string, byte[]> PortableFiles(byte[] zip, BuildInfo release) {
+            var payload = PayloadNames();
+            var files = new Dictionary<string, byte[]>(StringComparer.OrdinalIgnoreCase);
+            using (var archive = new ZipArchive(new MemoryStream(zip), ZipArchiveMode.Read)) {
+                foreach (var entry in archive.Entries) {
+                    string name = entry.FullName.StartsWith("NeonCursor/") ? entry.FullName.Substring(11) : null;
+                    if (name == null || !payload.Contains(name) || files.ContainsKey(name)) throw new InvalidDataException("업데이트 파일에 허용되지 않는 항목이 있습니다: " + entry.FullName);
+                    using (var stream = entry.Open())
+                    using (var memory = new MemoryStream()) { stream.CopyTo(memory); files.Add(name, memory.ToArray()); }
+                }
+            }
+            if (files.Count != payload.Count) throw new InvalidDataException("업데이트 파일이 완전하지 않습니다.");
+            var packaged = Json<BuildInfo>(Encoding.UTF8.GetString(files["build.json"]));
+            if (packaged.version != release.version || packaged.count != release.count || packaged.commit != release.commit) throw new InvalidDataException("업데이트 파일의 빌드 정보가 다릅니다.");
+            return files;
+        }
+
+        public static void InstallPortable(string target, byte[] zip, ReleaseInfo release, Action<string> beforeWrite) {
+            if (File.Exists(Path.Combine(target, "installed.mode"))) throw new InvalidOperationException("설치된 프로그램은 설치 파일로 업데이트합니다.");
+            var files = PortableFiles(zip, release);
+            var previous = new List<KeyValuePair<string, byte[]>>();
+            try {
+                foreach (var name in PayloadNames()) {
+                    string path = Path.Combine(target, name);
+                    if (beforeWrite != null) beforeWrite(path);
+                    Directory.CreateDirectory(Path.GetDirectoryName(path));
+                    bool existed = File.Exists(path);
+                    using (var stream = new FileStream(path, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None))
+                    using (var old = new MemoryStream()) {
+                        stream.CopyTo(old);
+                        previous.Add(new KeyValuePair<string, byte[]>(path, existed ? old.ToArray() : null));
+                        stream.SetLength(0);
+                        stream.Write(files[name], 0, files[name].Length);
+                    }
+                }
+            } catch {
+                for (int i = previous.Count - 1; i >= 0; i--) {
+                    if (previous[i].Value == null) File.Delete(previous[i].Key); else File.WriteAllBytes(previous[i].Key, previous[i].Value);
+                }
+                throw;
+            }
+        }
+
+        public static DownloadInfo Asset(UpdatePlan plan) { return plan.Release.downloads[plan.Installed ? "windowsInstaller" : "windows"]; }
+
+        public static ReleaseInfo Check(string root, CancellationToken token) {
+            var release = Json<ReleaseInfo>(Encoding.UTF8.GetString(Download(root, "release.json", token)));
+            ValidateRelease(release);
+            return IsNewer(release, Current(root)) ? release : null;
+        }
+
+        public static string Stage(string root, bool installed, ReleaseInfo release, CancellationToken token) {
+            var plan = new UpdatePlan { TargetRoot = Path.GetFullPath(root), Installed = installed, Release = release };
+            var asset = Asset(plan);
+            byte[] package = Download(root, asset.path, token);
+            VerifyPackage(package, asset);
+            if (!installed) PortableFiles(package, release);
+            string folder = Path.Combine(Path.GetTempPath(), "NeonCursor-update-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(folder);
+            plan.Package = Path.Combine(folder, Path.GetFileName(asset.path));
+            File.WriteAllBytes(plan.Package, package);
+            File.Copy(Assembly.GetEntryAssembly().Location, Path.Combine(folder, "NeonCursor.exe"));
+            using (var self = Process.GetCurrentProcess()) { plan.ParentId = self.Id; plan.ParentStarted = self.StartTime.ToFileTimeUtc(); }
+            File.WriteAllText(Path.Combine(folder, "plan.json"), new JavaScriptSerializer().Serialize(plan));
+            return folder;
+        }
+
+        public static Process StartHelper(string folder) {
+            return Process.Start(new ProcessStartInfo(Path.Combine(folder, "NeonCursor.exe"), "--update \"" + folder + "\"") { UseShellExecute = false });
+        }
+
+        // The release server's address is the UpdateServer setting in the program's config.
+        private static byte[] Download(string root, string path, CancellationToken token) {
+            var map = new ExeConfigurationFileMap { ExeConfigFilename = Path.Combine(root, "NeonCursor.exe.config") };
+            string server = ConfigurationManager.OpenMappedExeConfiguration(map, ConfigurationUserLevel.None).AppSettings.Settings["UpdateServer"].Value;
+            using (var client = new WebClient())
+            using (token.Register(client.CancelAsync))
+                return client.DownloadDataTaskAsync(new Uri(new Uri(server), path)).GetAwaiter().GetResult();
         }
     }
 }

@@ -98,6 +98,15 @@ static class SelfTest {
    Assert(upgraded.Settings.Size==48 && upgraded.Prepare(Roles.All[0])==preservedCursor,"Installed upgrade preserves settings and cursor paths");
    Assert(new CursorService(temporary,null).DataRoot==Path.Combine(temporary,"Data",Storage.ProfileId()),"Portable keeps adjacent Data folder");
    UpdateTests.Run(temporary);
+   using(var panel=new PreviewPanel{Size=new Size(300,280),EditHotspot=true})
+   using(var picture=new Bitmap(64,64))
+   using(var painted=new Bitmap(300,280)) {
+    picture.SetPixel(7,11,Color.Lime);panel.Image=picture;panel.DrawToBitmap(painted,new Rectangle(0,0,300,280));
+    var lime=Enumerable.Range(0,300*280).Select(i=>new Point(i%300,i/300)).Last(p=>painted.GetPixel(p.X,p.Y).ToArgb()==Color.Lime.ToArgb());
+    Point clicked=Point.Empty;panel.HotspotChanged+=delegate(int x,int y){clicked=new Point(x,y);};
+    typeof(Control).GetMethod("OnMouseClick",System.Reflection.BindingFlags.NonPublic|System.Reflection.BindingFlags.Instance).Invoke(panel,new object[]{new MouseEventArgs(MouseButtons.Left,1,lime.X,lime.Y,0)});
+    Assert(clicked==new Point(7,11),"Preview click sets the painted pixel as click point");
+   }
    using(var form=new MainForm(service,false))
    using(var image=new Bitmap(form.Width,form.Height)) {
     form.ShowInTaskbar=false;form.Opacity=0;form.Show();form.PerformLayout();Application.DoEvents();
@@ -168,6 +177,19 @@ static class UpdateTests {
    var plan=new UpdatePlan{TargetRoot=target,Release=next,Installed=true};
    var roundTrip=Updates.Json<UpdatePlan>(new System.Web.Script.Serialization.JavaScriptSerializer().Serialize(plan));
    Assert(Updates.Asset(roundTrip).path.EndsWith(".msi"),"MSI handoff serialization");
+   var site=Path.Combine(folder,"release site");Directory.CreateDirectory(Path.Combine(site,"downloads"));
+   next.downloads["windows"].bytes=zip.Length;next.downloads["windows"].sha256=Updates.Hash(zip);
+   File.WriteAllBytes(Path.Combine(site,next.downloads["windows"].path),zip);
+   File.WriteAllText(Path.Combine(site,"release.json"),new System.Web.Script.Serialization.JavaScriptSerializer().Serialize(next));
+   var root=Path.Combine(folder,"update root");Directory.CreateDirectory(root);
+   File.WriteAllText(Path.Combine(root,"build.json"),new System.Web.Script.Serialization.JavaScriptSerializer().Serialize(current));
+   File.WriteAllText(Path.Combine(root,"NeonCursor.exe.config"),"<configuration><appSettings><add key=\"UpdateServer\" value=\""+new Uri(site+Path.DirectorySeparatorChar).AbsoluteUri+"\"/></appSettings></configuration>");
+   var found=Updates.Check(root,System.Threading.CancellationToken.None);Assert(found!=null && found.count==34,"Check finds the published release");
+   var staged=Updates.Stage(root,false,found,System.Threading.CancellationToken.None);
+   try{
+    var staging=Updates.Json<UpdatePlan>(File.ReadAllText(Path.Combine(staged,"plan.json")));
+    Assert(staging.TargetRoot==Path.GetFullPath(root) && File.ReadAllBytes(staging.Package).SequenceEqual(zip) && File.Exists(Path.Combine(staged,"NeonCursor.exe")),"Stage keeps the verified package, the helper and the plan");
+   }finally{Directory.Delete(staged,true);}
  }
 }
 }

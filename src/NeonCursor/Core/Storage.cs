@@ -14,6 +14,6 @@ public static class Storage
  public static void Write<T>(string path,T value){ Directory.CreateDirectory(Path.GetDirectoryName(path)); string temp=path+".tmp";
   using(var fs=new FileStream(temp,FileMode.Create,FileAccess.Write,FileShare.None)) new XmlSerializer(typeof(T)).Serialize(fs,value);
   if(File.Exists(path)) File.Replace(temp,path,null); else File.Move(temp,path); }
- public static string ProfileId(){ using(var sha=SHA256.Create()){ string s=Environment.MachineName+"|"+WindowsIdentity.GetCurrent().User.Value; return BitConverter.ToString(sha.ComputeHash(Encoding.UTF8.GetBytes(s))).Replace("-","").Substring(0,20); } }
+ public static string ProfileId(){ using(var sha=SHA256.Create()){ string user; try{user=WindowsIdentity.GetCurrent().User.Value;}catch(NotImplementedException){user=Environment.UserName;} string s=Environment.MachineName+"|"+user; return BitConverter.ToString(sha.ComputeHash(Encoding.UTF8.GetBytes(s))).Replace("-","").Substring(0,20); } }
 }
 }

@@ -8,7 +8,7 @@ namespace NeonCursor
 {
 public static class Native
 {
- const uint SPI_SETCURSORS=87, SPI_SETCURSORSIZE=8233, SPI_GETCURSORSIZE=8232, LRFLAGS=0x10;
+ const uint SPI_SETCURSORS=87, SPI_SETCURSORSIZE=8233, SPI_GETCURSORSIZE=8232, LR_LOADFROMFILE=0x10;
  [StructLayout(LayoutKind.Sequential)] public struct IconInfo { public int Icon; public uint X,Y; public IntPtr Mask,Color; }
  [DllImport("user32.dll",EntryPoint="SystemParametersInfoW",SetLastError=true)] public static extern bool Spi(uint action,uint param,IntPtr value,uint flags);
  [DllImport("user32.dll",CharSet=CharSet.Unicode,SetLastError=true)] public static extern IntPtr LoadImage(IntPtr instance,string path,uint kind,int width,int height,uint flags);
@@ -18,7 +18,7 @@ public static class Native
  [DllImport("user32.dll",SetLastError=true)] public static extern bool GetIconInfo(IntPtr cursor,out IconInfo info);
  [DllImport("gdi32.dll")] public static extern bool DeleteObject(IntPtr handle);
 
- public static IntPtr Load(string path,int size){ IntPtr h=LoadImage(IntPtr.Zero,path,2,size,size,LRFLAGS);
+ public static IntPtr Load(string path,int size){ IntPtr h=LoadImage(IntPtr.Zero,path,2,size,size,LR_LOADFROMFILE);
   if(h==IntPtr.Zero) throw new System.ComponentModel.Win32Exception(Marshal.GetLastWin32Error(),"Cannot load cursor: "+Path.GetFileName(path)); return h; }
  public static void Apply(string path,uint id,int size){ IntPtr h=Load(path,size); if(!SetSystemCursor(h,id)){ int e=Marshal.GetLastWin32Error(); DestroyCursor(h); throw new System.ComponentModel.Win32Exception(e);} }
  public static int BaseSize(){ IntPtr p=Marshal.AllocHGlobal(4); try{ Marshal.WriteInt32(p,32); return Spi(SPI_GETCURSORSIZE,0,p,0)?Marshal.ReadInt32(p):32;} finally{Marshal.FreeHGlobal(p);} }

@@ -1,17 +1,10 @@
 using System;
 using System.Collections.Generic;
-using System.Drawing;
-using System.Drawing.Drawing2D;
 using System.Drawing.Imaging;
 using System.IO;
-using System.IO.Compression;
 using System.Linq;
-using System.Runtime.InteropServices;
 using System.Security.Cryptography;
-using System.Web.Script.Serialization;
-using System.Windows.Forms;
 using Microsoft.Win32;
-using System.Xml.Serialization;
 
 namespace NeonCursor {
  public sealed class CursorService {

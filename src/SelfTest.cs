@@ -3,6 +3,8 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
 using System.Linq;
+using System.Threading;
+using System.Web.Script.Serialization;
 using System.Windows.Forms;
 namespace NeonCursor {
 static class SelfTest {
@@ -131,7 +133,7 @@ static class UpdateTests {
    using(var memory=new MemoryStream()) {
     using(var zip=new System.IO.Compression.ZipArchive(memory,System.IO.Compression.ZipArchiveMode.Create,true)) {
      foreach(var name in Updates.PayloadNames()) {
-      var bytes=name=="build.json"?System.Text.Encoding.UTF8.GetBytes(new System.Web.Script.Serialization.JavaScriptSerializer().Serialize(info)):System.Text.Encoding.UTF8.GetBytes("MZfixture-"+name);
+      var bytes=name=="build.json"?System.Text.Encoding.UTF8.GetBytes(new JavaScriptSerializer().Serialize(info)):System.Text.Encoding.UTF8.GetBytes("MZfixture-"+name);
       using(var stream=zip.CreateEntry("NeonCursor/"+name).Open())stream.Write(bytes,0,bytes.Length);
      }
      if(extra!=null)using(var stream=zip.CreateEntry(extra).Open())stream.WriteByte(1);
@@ -165,7 +167,7 @@ static class UpdateTests {
     if(++writes==4)throw new IOException("Simulated file lock");
    }),"Failed replacement rejected");
    Assert(File.ReadAllText(Path.Combine(target,"NeonCursor.exe"))=="old exe" && File.ReadAllText(Path.Combine(target,"build.json"))=="old build","Failed update rolls program and build back");
-   using(var locked=System.IO.File.Open(Path.Combine(target,"NeonCursor.exe"),FileMode.Open,FileAccess.Read,FileShare.Read)) {
+   using(var locked=File.Open(Path.Combine(target,"NeonCursor.exe"),FileMode.Open,FileAccess.Read,FileShare.Read)) {
     Reject(()=>Updates.InstallPortable(target,zip,next,null),"Real executable lock rejected");
    }
    Assert(File.ReadAllText(Path.Combine(target,"NeonCursor.exe"))=="old exe" && File.ReadAllText(Path.Combine(target,"build.json"))=="old build" && !File.Exists(Path.Combine(target,"Assets","cursors","Arrow.cur")),"Real file lock rolls back all preceding replacements");
@@ -175,17 +177,17 @@ static class UpdateTests {
    File.WriteAllText(Path.Combine(target,"installed.mode"),"installed");
    Reject(()=>Updates.InstallPortable(target,zip,next,null),"ZIP cannot replace MSI installation");
    var plan=new UpdatePlan{TargetRoot=target,Release=next,Installed=true};
-   var roundTrip=Updates.Json<UpdatePlan>(new System.Web.Script.Serialization.JavaScriptSerializer().Serialize(plan));
+   var roundTrip=Updates.Json<UpdatePlan>(new JavaScriptSerializer().Serialize(plan));
    Assert(Updates.Asset(roundTrip).path.EndsWith(".msi"),"MSI handoff serialization");
    var site=Path.Combine(folder,"release site");Directory.CreateDirectory(Path.Combine(site,"downloads"));
    next.downloads["windows"].bytes=zip.Length;next.downloads["windows"].sha256=Updates.Hash(zip);
    File.WriteAllBytes(Path.Combine(site,next.downloads["windows"].path),zip);
-   File.WriteAllText(Path.Combine(site,"release.json"),new System.Web.Script.Serialization.JavaScriptSerializer().Serialize(next));
+   File.WriteAllText(Path.Combine(site,"release.json"),new JavaScriptSerializer().Serialize(next));
    var root=Path.Combine(folder,"update root");Directory.CreateDirectory(root);
-   File.WriteAllText(Path.Combine(root,"build.json"),new System.Web.Script.Serialization.JavaScriptSerializer().Serialize(current));
+   File.WriteAllText(Path.Combine(root,"build.json"),new JavaScriptSerializer().Serialize(current));
    File.WriteAllText(Path.Combine(root,"NeonCursor.exe.config"),"<configuration><appSettings><add key=\"UpdateServer\" value=\""+new Uri(site+Path.DirectorySeparatorChar).AbsoluteUri+"\"/></appSettings></configuration>");
-   var found=Updates.Check(root,System.Threading.CancellationToken.None);Assert(found!=null && found.count==34,"Check finds the published release");
-   var staged=Updates.Stage(root,false,found,System.Threading.CancellationToken.None);
+   var found=Updates.Check(root,CancellationToken.None);Assert(found!=null && found.count==34,"Check finds the published release");
+   var staged=Updates.Stage(root,false,found,CancellationToken.None);
    try{
     var staging=Updates.Json<UpdatePlan>(File.ReadAllText(Path.Combine(staged,"plan.json")));
     Assert(staging.TargetRoot==Path.GetFullPath(root) && File.ReadAllBytes(staging.Package).SequenceEqual(zip) && File.Exists(Path.Combine(staged,"NeonCursor.exe")),"Stage keeps the verified package, the helper and the plan");

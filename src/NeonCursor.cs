@@ -264,7 +264,7 @@ namespace NeonCursor {
                 var custom = service.Custom(role);
                 var editable = custom != null && Path.GetExtension(custom.RelativePath).ToLowerInvariant() == ".png";
                 string path = service.PreviewPath(role);
-                var image = editable ? CursorImage.NormalizePng(path) : Native.Preview(path, 64, Color.FromArgb(28, 34, 38));
+                var image = editable ? CursorImage.NormalizePng(path) : Native.Preview(path, 64, preview.BackColor);
                 if (preview.Image != null) preview.Image.Dispose();
                 preview.Image = image; preview.EditHotspot = editable; hx.Enabled = hy.Enabled = editable;
                 var point = editable
